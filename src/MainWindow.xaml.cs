@@ -3320,7 +3320,7 @@ namespace MelveDex
         #endregion
 
         /// <summary>
-        /// Not wired in the XAML shown; it runs the close test directly on the UI thread, which
+        /// Raised by the CloseMotor button; it runs the close test directly on the UI thread, which
         /// blocks for several seconds.
         /// </summary>
         private void CloseMotor_Click(object sender, RoutedEventArgs e)
