@@ -67,7 +67,7 @@ namespace MelveDex.Tests
             using (var pty = new PtyPair())
             {
                 var comm = new SerialComm();
-                Assert.True(comm.Connect(pty.Port, 9600, "\r\n", 300));
+                Assert.True(comm.Connect(pty.Port, 9600));
                 var request = pty.Answer(6, Encoding.ASCII.GetBytes("\r\n\r\n12.000\r\n"));
                 string recv = "";
 
