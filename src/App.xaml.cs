@@ -10,8 +10,7 @@ namespace MelveDex
     public partial class App : Application
     {
         /// <summary>
-        /// Any exception while building or showing the main window is only logged, so the app can
-        /// keep running with no window.
+        /// Any exception while building or showing the main window is logged and ends the app.
         /// </summary>
         private void Application_Startup(object sender, StartupEventArgs e)
         {
@@ -23,6 +22,7 @@ namespace MelveDex
             catch(Exception ex)
             {
                 Logger.Instance.Debug(ex.Message);
+                Shutdown();
             }
         }
     }

@@ -36,6 +36,7 @@ namespace MelveDex
             if (Kvaser.LinLib.Linlib.linSetBitrate(LINHandle, 19200) < 0)
             {
                 error = "Set LIN bitrate failed.";
+                Kvaser.LinLib.Linlib.linClose(LINHandle);
                 return false;
             }
 
@@ -43,6 +44,7 @@ namespace MelveDex
             if (Kvaser.LinLib.Linlib.linBusOn(LINHandle) < 0)
             {
                 error = "Failed to bus On.";
+                Kvaser.LinLib.Linlib.linClose(LINHandle);
                 return false;
             }
 
@@ -169,7 +171,7 @@ namespace MelveDex
                 }
 
                 System.Threading.Thread.Sleep(100);
-                ReadAllMessages(LINHandle, ref recvData);
+                result = ReadAllMessages(LINHandle, ref recvData);
             }
             else
             {
@@ -182,7 +184,7 @@ namespace MelveDex
                 }
 
                 System.Threading.Thread.Sleep(100);
-                ReadAllMessages(LINHandle, ref recvData);
+                result = ReadAllMessages(LINHandle, ref recvData);
             }
 
             return result;
@@ -332,6 +334,7 @@ namespace MelveDex
             dlc = 1;
             Receive(msgId, ref request, ref error);
 
+            bSucceed = false;
             if (request[0] == 0x10 && request[1] == 0x06 && request[2] == 0x62 && request[3] == 0xF1 && request[4] == 0x93)
             {
                 bSucceed = true;
@@ -356,6 +359,7 @@ namespace MelveDex
             dlc = 1;
             Receive(msgId, ref request, ref error);
 
+            bSucceed = false;
             if (request[0] == 0x10 && request[1] == 0x06 && request[2] == 0x62 && request[3] == 0xF1 && request[4] == 0xB2)
             {
                 bSucceed = true;
@@ -406,16 +410,18 @@ namespace MelveDex
 
         public bool Close(ref string error)
         {
-            bool bResult = false;
+            bool bResult = true;
 
             if (Kvaser.LinLib.Linlib.linBusOff(LINHandle) < 0)
             {
                 error = "Off bus failed.";
+                bResult = false;
             }
 
             if (Kvaser.LinLib.Linlib.linClose(LINHandle) < 0)
             {
                 error = "Closing channel failed.";
+                bResult = false;
             }
 
             Kvaser.LinLib.Linlib.linUnloadLibrary();

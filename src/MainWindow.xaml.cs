@@ -77,10 +77,11 @@ namespace MelveDex
         /// </summary>
         private List<TestItem> TestFlow;
         /// <summary>
-        /// Holds the last tested Type; StartProc resets GPIO and reloads the sequence file only
-        /// when the new Type differs from this.
+        /// With prevClass, holds the last tested Type and Class; StartProc resets GPIO and reloads
+        /// the sequence file only when the new Type or Class differs from these.
         /// </summary>
         private string prevType = "";
+        private string prevClass = "";
         private System.Timers.Timer LINEnableTimer = new System.Timers.Timer();
         private LINTestModule ltm;
         private Task plcTask;
@@ -123,6 +124,7 @@ namespace MelveDex
             }
             else
             {
+                CANClose();
                 details = "Failed to bus on.";
                 return false;
             }
@@ -715,7 +717,7 @@ namespace MelveDex
         }
 
         /// <summary>
-        /// Closes only the write handle; CANReadHandle is left as is.
+        /// Closes the write handle and the read handle.
         /// </summary>
         public void CANClose()
         {
@@ -723,6 +725,9 @@ namespace MelveDex
             onBus = false;
             Canlib.canClose(CANHandle);
             CANHandle = -1;
+            Canlib.canBusOff(CANReadHandle);
+            Canlib.canClose(CANReadHandle);
+            CANReadHandle = -1;
             Canlib.canUnloadLibrary();
         }
 
@@ -1184,10 +1189,9 @@ namespace MelveDex
                     gpioHandler.Send("ver\r");
                     Thread.Sleep(20);
                     string result = gpioHandler.ReadExisting();
-                    if (result != null)
+                    if (result != null && result.Length >= 13)
                     {
-                        // Needs at least 13 characters of reply; a shorter reply throws and is
-                        // swallowed by the empty catch, which also skips the iodir command.
+                        // Needs at least 13 characters of reply; a shorter one skips the version.
                         string ver = result.Substring(5, 8);
                         DisplayText("GPIO 연결되었습니다. ver : " + ver, true);
                         BkLogger.Logger.Instance.Debug("gpio ver : " + ver);
@@ -1307,13 +1311,13 @@ namespace MelveDex
             if (popup.DialogResult == true)
             {
                 string error = "";
+                Config prevConfig = config;
                 config = ReadConfig(ref error);
                 if (config == null)
                 {
                     DisplayText("Failed to read config! " + error, true);
+                    config = prevConfig;
                 }
-                // Reached even when ReadConfig returned null; config.UseDB is read here
-                // regardless.
                 SetStatusIcon(imgUseDB, config.UseDB);
                 SetAdmin.IsChecked = false;
             }
@@ -1381,9 +1385,9 @@ namespace MelveDex
             stopwatch.Reset();
             stopwatch.Start();
 
-            // The type comparison ignores case. The sequence CSV is reread only here, so edits to
-            // it take effect after a type change or a restart.
-            if (modelInfo.Type.ToUpper() != prevType.ToUpper())
+            // The comparison ignores case. The sequence CSV is reread only here, so edits to it
+            // take effect after a type or class change or a restart.
+            if (modelInfo.Type.ToUpper() != prevType.ToUpper() || modelInfo.Class.ToUpper() != prevClass.ToUpper())
             {
                 DisplayText("GPIO 초기화", true);
                 // Drives outputs 1 to 7 to off (SetGPIO sends "set" for off), 500 ms each, which
@@ -1433,6 +1437,7 @@ namespace MelveDex
                 Thread.Sleep(500);
             }
             prevType = modelInfo.Type;
+            prevClass = modelInfo.Class;
             Thread.Sleep(500);
 
             PowerSupplyOn(true);
@@ -1466,7 +1471,7 @@ namespace MelveDex
                 var t = stopwatch.Elapsed;
                 // The last field is milliseconds (0 to 999), not hundredths, so "00:05.123" means
                 // 5.123 s.
-                TestFlow[0].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[0].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[0], bResult);
             }
             else
@@ -1516,7 +1521,7 @@ namespace MelveDex
                     }
                     TestFlow[1].Measured = str;
                     var t = stopwatch.Elapsed;
-                    TestFlow[1].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                    TestFlow[1].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                     AddListItem(TestFlow[1], bResult);
                 }
                 else
@@ -1583,7 +1588,7 @@ namespace MelveDex
                         gpioHandler.Send("ver\r");
                         Thread.Sleep(20);
                         string result = gpioHandler.ReadExisting();
-                        if (result != null)
+                        if (result != null && result.Length >= 13)
                         {
                             string ver = result.Substring(5, 8);
                             BkLogger.Logger.Instance.Debug("gpio ver : " + ver);
@@ -1690,7 +1695,7 @@ namespace MelveDex
                 //공장 모드
                 bool bResult = ltm.FactoryMode(ref error);
                 var t = stopwatch.Elapsed;
-                TestFlow[2].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[2].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[2], bResult);
                 currReuult &= bResult;
 
@@ -1711,7 +1716,7 @@ namespace MelveDex
                 bool bResult = MotorCloseTestLIN(ltm, TestFlow[3].Duration, TestFlow[3].LimitL, TestFlow[3].LimitH, ref trq_val, ref error);
                 TestFlow[3].Measured = trq_val;
                 var t = stopwatch.Elapsed;
-                TestFlow[3].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[3].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[3], bResult);
                 currReuult &= bResult;
 
@@ -1729,7 +1734,7 @@ namespace MelveDex
                 bool bResult = MotorOpenTestLIN(ltm, TestFlow[4].Duration, TestFlow[4].LimitL, TestFlow[4].LimitH, ref trq_val, ref error);
                 TestFlow[4].Measured = trq_val;
                 var t = stopwatch.Elapsed;
-                TestFlow[4].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[4].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[4], bResult);
                 currReuult &= bResult;
 
@@ -1759,7 +1764,7 @@ namespace MelveDex
                 }
                 TestFlow[5].Measured = trq_val;
                 var t = stopwatch.Elapsed;
-                TestFlow[5].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[5].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[5], isAPOverLimit);
                 currReuult &= isAPOverLimit;
 
@@ -1782,7 +1787,7 @@ namespace MelveDex
                 TestFlow[6].Measured = measData.SwVer;
 
                 var t = stopwatch.Elapsed;
-                TestFlow[6].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[6].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
 
                 if (measData.SwVer == null)
                 {
@@ -1826,7 +1831,7 @@ namespace MelveDex
                 bool bResult = ltm.ReleaseFactoryMode(ref error);
 
                 var t = stopwatch.Elapsed;
-                TestFlow[7].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[7].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[7], bResult);
                 currReuult &= bResult;
 
@@ -1939,7 +1944,7 @@ namespace MelveDex
                 DisplayText("공장모드 요청", true);
                 bool factoryMode = CANFactoryMode(ref msg);
                 var t = stopwatch.Elapsed;
-                TestFlow[2].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[2].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[2], factoryMode);
                 bResult = factoryMode;
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
@@ -1975,7 +1980,7 @@ namespace MelveDex
                 }
                 TestFlow[3].Measured = result.ToString();
                 var t = stopwatch.Elapsed;
-                TestFlow[3].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[3].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[3], motorCheck);
                 bResult &= motorCheck;
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
@@ -2002,7 +2007,7 @@ namespace MelveDex
                 }
                 TestFlow[4].Measured = result.ToString();
                 var t = stopwatch.Elapsed;
-                TestFlow[4].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[4].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[4], motorCheck);
                 bResult &= motorCheck;
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
@@ -2052,7 +2057,7 @@ namespace MelveDex
                 }
                 TestFlow[5].Measured = measured;
                 var t = stopwatch.Elapsed;
-                TestFlow[5].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[5].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[5], motorCheck);
                 bResult &= motorCheck;
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
@@ -2068,7 +2073,7 @@ namespace MelveDex
                 DisplayText("DTC 진단", true);
                 bool dtc = CANDTC(ref msg);
                 var t = stopwatch.Elapsed;
-                TestFlow[6].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[6].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[6], dtc);
                 bResult &= dtc;
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
@@ -2110,7 +2115,7 @@ namespace MelveDex
                 }
                 TestFlow[7].Measured = measData.SwVer;
                 var t = stopwatch.Elapsed;
-                TestFlow[7].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[7].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[7], bSwCheck);
                 bResult &= bSwCheck;
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
@@ -2128,7 +2133,7 @@ namespace MelveDex
                 // failed, it is empty and the release returns false.
                 bool factoryMode = CANReleaseFactoryMode(measData.PartNo, ref msg);
                 var t = stopwatch.Elapsed;
-                TestFlow[8].Elapsed = string.Format("{0:00}:{1:00}.{2:00}", t.Minutes, t.Seconds, t.Milliseconds);
+                TestFlow[8].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[8], factoryMode);
                 bResult &= factoryMode;
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
@@ -2325,8 +2330,8 @@ namespace MelveDex
             before = motorTester.ReadPosition();
             DisplayText("motor pos : " + before.ToString(), true);
 
-            // Pulses output 7 until input 0 reads "0"; this loops forever if the input never
-            // changes or ReadGPIO returns "".
+            // Pulses output 7 until input 0 reads other than "0", "" included; this loops forever
+            // if the input never changes.
             while (ReadGPIO("0") == "0")
             {
                 SetGPIO("7", true);
@@ -3126,9 +3131,9 @@ namespace MelveDex
                 if (result != null)
                 {
                     // Takes the single character 13 positions after the echoed "gpio read 0" text;
-                    // a reply shorter than that throws.
+                    // a reply shorter than that gives "".
                     int index = result.IndexOf("gpio read 0");
-                    result = result.Substring(index + 13, 1);
+                    result = result.Length > index + 13 ? result.Substring(index + 13, 1) : "";
                     BkLogger.Logger.Instance.Debug(result);
                 }
                 Thread.Sleep(500);

@@ -43,8 +43,8 @@ namespace MelveDex
         private int prevPos = 0;
         private int curPos = 0;
         /// <summary>
-        /// Returns 0 when the port is closed; on a short or timed-out reply the stale buffer bytes
-        /// still decode, giving 0 from a fresh array.
+        /// Returns 0 when the port is closed or the reply is short or late; bytes left from an
+        /// earlier reply are dropped before the request.
         /// </summary>
         public int ReadPosition()
         {
@@ -55,10 +55,12 @@ namespace MelveDex
 
             // Modbus RTU Factory Read Command
             byte[] msg_read_position = { 0x01, 0x04, 0x03, 0xEB, 0x00, 0x04, 0x81, 0xB9, };
+            serialPort.DiscardInBuffer();
             Send(msg_read_position, 8);
 
             byte[] buff = new byte[13]; 
-            Receive(buff, 13);
+            if (Receive(buff, 13) != 13)
+                return 0;
             byte[] arr = new byte[4]; // 4byte Array
 
             // The low word (bytes 5-6) goes first and the high word (bytes 3-4) second, so after

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -28,6 +29,28 @@ namespace MelveDex.Tests
 
                 Assert.Equal(new byte[] { 0x01, 0x04, 0x03, 0xEB, 0x00, 0x04, 0x81, 0xB9 }, await request);
                 Assert.Equal(expected, position);
+                motorTester.Close();
+            }
+        }
+
+        [Fact]
+        public async Task ReadPosition_GivesZeroForShortReplyAndDropsItsLateBytes()
+        {
+            using (var pty = new PtyPair())
+            {
+                var motorTester = new MotorTestModule();
+                Assert.True(motorTester.Start(pty.Port));
+                byte[] reply = { 0x01, 0x04, 0x08, 0x00, 0x02, 0x00, 0x01, 0, 0, 0, 0, 0, 0 };
+                var request = pty.Answer(8, reply[..5]);
+
+                Assert.Equal(0, motorTester.ReadPosition());
+                await request;
+                pty.Device.Write(reply, 5, 8);
+                Thread.Sleep(200);
+                request = pty.Answer(8, reply);
+
+                Assert.Equal(0x00010002, motorTester.ReadPosition());
+                await request;
                 motorTester.Close();
             }
         }
