@@ -1,6 +1,10 @@
 // Stand-in for the LIN interface library (Kvaser LINlib), written from this program's calls
-// alone. No slave answers: channels open, writes and requests succeed, and every read finds no
-// message. On a station with the hardware, the vendor's assembly replaces this file.
+// alone. Channels open and writes succeed; each frame request takes the next entry of Replies
+// (none or null: the slave stays silent), and the next read returns it once. The program never
+// fills Replies, so no slave answers; tests play the slave through it. On a station with the
+// hardware, the vendor's assembly replaces this file.
+using System.Collections.Generic;
+
 namespace Kvaser.LinLib
 {
     public static class Linlib
@@ -17,8 +21,12 @@ namespace Kvaser.LinLib
 
         public const int LIN_MASTER = 1;
 
+        public static readonly Queue<byte[]> Replies = new Queue<byte[]>();
+        private static readonly Queue<byte[]> received = new Queue<byte[]>();
+
         public static void linInitializeLibrary()
         {
+            received.Clear();
         }
 
         public static int linOpenChannel(int channel, int flags)
@@ -48,6 +56,11 @@ namespace Kvaser.LinLib
 
         public static LinStatus linRequestMessage(int handle, int id)
         {
+            byte[] reply = Replies.Count > 0 ? Replies.Dequeue() : null;
+            if (reply != null)
+            {
+                received.Enqueue(reply);
+            }
             return LinStatus.linOK;
         }
 
@@ -56,7 +69,14 @@ namespace Kvaser.LinLib
             id = 0;
             dlc = 0;
             flags = 0;
-            return LinStatus.linERR_NOMSG;
+            if (received.Count == 0)
+            {
+                return LinStatus.linERR_NOMSG;
+            }
+            byte[] reply = received.Dequeue();
+            reply.CopyTo(msg, 0);
+            dlc = reply.Length;
+            return LinStatus.linOK;
         }
 
         public static LinStatus linClose(int handle)
