@@ -70,7 +70,7 @@ namespace MelveDex
               );
 
             xmlDoc.Add(configData);
-            xmlDoc.Save(((MainWindow)App.Current.MainWindow).ConfigFile);
+            xmlDoc.Save(mainWindow.ConfigFile);
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e)

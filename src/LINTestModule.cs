@@ -98,8 +98,7 @@ namespace MelveDex
         public bool FactoryMode(ref string error)
         {
             bool bSucceed = false;
-            byte[] msg = new byte[8];
-            msg = new byte[] { 0x00, 0x02, 0x00, 0x00, 0x00, 0x00, 0x27 };	// Test: off
+            byte[] msg = new byte[] { 0x00, 0x02, 0x00, 0x00, 0x00, 0x00, 0x27 };	// Test: off
             int id = 0x16;
             byte[] request = new byte[8];
             int dlc = 7;

@@ -59,7 +59,6 @@ namespace MelveDex
                 DataSet ds = new DataSet();
                 ds.ReadXml(IDInfoFile);
 
-                DataTable dt = new DataTable();
                 DataRow[] sf_rows = ds.Tables[0].Select("ID = '" + this.txtId.Text.Replace("'", "''") + "'");
 
                 if (sf_rows.Count() > 0)

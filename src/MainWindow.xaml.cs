@@ -3256,7 +3256,7 @@ namespace MelveDex
             );
 
             writerXML.Add(config_element);
-            writerXML.Save( ((MainWindow)System.Windows.Application.Current.MainWindow).ConfigFile);
+            writerXML.Save(ConfigFile);
         }
         
         /// <summary>
