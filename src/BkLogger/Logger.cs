@@ -16,10 +16,10 @@ namespace BkLogger
         }
         const int _DEBUG = 0x0001;
         const int _INFO = 0x0002;
-        const int Warning = 0x0004;
+        const int _WARN = 0x0004;
         const int _ERROR = 0x0008;
 
-        private int LogLevel = _DEBUG | _INFO | Warning | _ERROR;
+        private int LogLevel = _DEBUG | _INFO | _WARN | _ERROR;
         public void SetLogLevel(int level) { LogLevel = level; }
         
         string logDir;
@@ -79,7 +79,7 @@ namespace BkLogger
         }
         public void Warn(string log)
         {
-            if ((LogLevel & Warning) == Warning)
+            if ((LogLevel & _WARN) == _WARN)
             {
                 Log("[Warn] "+log);
             }
