@@ -364,7 +364,7 @@ namespace MelveDex
 
             // 10 characters: 3 from bytes 5 to 7 of the first frame, then 7 from bytes 1 to 7 of
             // the next frame.
-            int[] Residents = new int[10];
+            int[] partNumberData = new int[10];
             strPartNumber = "";
 
             //Part Number
@@ -378,7 +378,7 @@ namespace MelveDex
             }
             // The first 3 characters come from the tail of the first-frame reply; the flow-control
             // frame below fetches the rest.
-            Array.Copy(bData, 5, Residents, 0, 3);
+            Array.Copy(bData, 5, partNumberData, 0, 3);
             System.Threading.Thread.Sleep(50);
             //requesthandshake
             byte[] RequestHandshake = { 0x30, 0x00, 0x00, 0x00, 0x00, 0, 0, 0 };
@@ -390,11 +390,11 @@ namespace MelveDex
             {
                 return false;
             }
-            Array.Copy(bData, 1, Residents, 3, 7);
+            Array.Copy(bData, 1, partNumberData, 3, 7);
             System.Threading.Thread.Sleep(50);
             // Each received byte becomes one char, so zero bytes stay in the string as '\0'.
             // CANReleaseFactoryMode trims these.
-            foreach (int ii in Residents)
+            foreach (int ii in partNumberData)
             {
                 char chartemp = (char)ii;
                 strPartNumber = strPartNumber + chartemp;
@@ -446,7 +446,7 @@ namespace MelveDex
             bool bResult = false;
             string msg = "";
             int[] resData = new int[8];
-            int[] residents = new int[17];
+            int[] serialNumberData = new int[17];
 
             //serial number
             byte[] Serial_Number_1 = { 0x03, 0x22, 0xF1, 0x8C, 0, 0, 0, 0 };
@@ -455,7 +455,7 @@ namespace MelveDex
             {
                 return false;
             }
-            Array.Copy(resData, 5, residents, 0, 3);
+            Array.Copy(resData, 5, serialNumberData, 0, 3);
             System.Threading.Thread.Sleep(50);
             byte[] Request_Handshake1 = { 0x30, 0x00, 0x00, 0x00, 0x00, 0, 0, 0 };
             CANSend(source, Request_Handshake1, 8);
@@ -463,7 +463,7 @@ namespace MelveDex
             {
                 return false;
             }
-            Array.Copy(resData, 1, residents, 3, 7);
+            Array.Copy(resData, 1, serialNumberData, 3, 7);
             System.Threading.Thread.Sleep(50);
             byte[] Request_Handshake2 = { 0x30, 0x00, 0x00, 0x00, 0x00, 0, 0, 0 };
             CANSend(source, Request_Handshake2, 8);
@@ -471,13 +471,13 @@ namespace MelveDex
             {
                 return false;
             }
-            Array.Copy(resData, 1, residents, 10, 7);
+            Array.Copy(resData, 1, serialNumberData, 10, 7);
             serialNumber = "";
             // The string always has 17 chars (NULs included), so it is never empty once all three
             // replies arrive.
-            for (int i = 0; i < residents.Count(); i++)
+            for (int i = 0; i < serialNumberData.Count(); i++)
             {
-                char charTemp = (char)residents[i];
+                char charTemp = (char)serialNumberData[i];
                 serialNumber = serialNumber + charTemp;
             }
             if (serialNumber == "")
@@ -592,10 +592,10 @@ namespace MelveDex
                 Canlib.canStatus status = Canlib.canWrite(CANHandle, id, data, dlc, 0);
                 //check status
                 String msg = String.Format("{0},    {1:x2} {2:x2} {3:x2} {4:x2} {5:x2} {6:x2} {7:x2} {8:x2}", id, data[0], data[1], data[2], data[3], data[4], data[5], data[6], data[7]);
-                byte[] nullByte = new byte[8] { 0, 0, 0x40, 0, 0, 0, 0, 0 };
+                byte[] enableData = new byte[8] { 0, 0, 0x40, 0, 0, 0, 0, 0 };
                 // Enable frames from the 200 ms timer would flood txtNotify, so they are logged at
                 // debug level only.
-                if (data.SequenceEqual(nullByte))
+                if (data.SequenceEqual(enableData))
                 {
                     CheckStatus("[TX] " + msg, status, false);
                 }
@@ -1673,13 +1673,13 @@ namespace MelveDex
         /// </summary>
         private bool SecondaryTest(string logfile, ref string error)
         {
-            bool currReuult = false;
+            bool currResult = false;
 
             ltm = new LINTestModule();
-            currReuult = ltm.Open(config.CANChannel, ref error);
-            if (!currReuult)
+            currResult = ltm.Open(config.CANChannel, ref error);
+            if (!currResult)
             {
-                return currReuult;
+                return currResult;
             }
              
             if (config.UseHwEnable) {
@@ -1688,7 +1688,7 @@ namespace MelveDex
                 Thread.Sleep(500);
             }
              
-            // currReuult starts as the Open result (true here), and each enabled step is ANDed in,
+            // currResult starts as the Open result (true here), and each enabled step is ANDed in,
             // so skipped steps do not affect the outcome.
             if (TestFlow[2].bUse)
             {
@@ -1697,7 +1697,7 @@ namespace MelveDex
                 var t = stopwatch.Elapsed;
                 TestFlow[2].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[2], bResult);
-                currReuult &= bResult;
+                currResult &= bResult;
 
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
                 {
@@ -1718,7 +1718,7 @@ namespace MelveDex
                 var t = stopwatch.Elapsed;
                 TestFlow[3].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[3], bResult);
-                currReuult &= bResult;
+                currResult &= bResult;
 
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
                 {
@@ -1736,7 +1736,7 @@ namespace MelveDex
                 var t = stopwatch.Elapsed;
                 TestFlow[4].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[4], bResult);
-                currReuult &= bResult;
+                currResult &= bResult;
 
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
                 {
@@ -1749,29 +1749,29 @@ namespace MelveDex
             //Auto Close & AP On
             if (TestFlow[5].bUse)
             {
-                bool isAPOverLimit = false;
+                bool isAPWithinLimit = false;
 
                 int move3 = MotorReverseTestLIN(ltm, TestFlow[5].Duration, ref trq_val, ref error);
                 // Both limits are exclusive; for example, LimitL 10 and LimitH 50 accept 11 to 49.
                 if ((TestFlow[5].LimitL < move3) && (move3 < TestFlow[5].LimitH))
                 {
-                    isAPOverLimit = true;
+                    isAPWithinLimit = true;
                 }
                 else
                 {
                     error = "AP 시험 Fail!";
-                    isAPOverLimit = false;
+                    isAPWithinLimit = false;
                 }
                 TestFlow[5].Measured = trq_val;
                 var t = stopwatch.Elapsed;
                 TestFlow[5].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
-                AddListItem(TestFlow[5], isAPOverLimit);
-                currReuult &= isAPOverLimit;
+                AddListItem(TestFlow[5], isAPWithinLimit);
+                currResult &= isAPWithinLimit;
 
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
                 {
                     string result = String.Format("{0},{1},{2},{3},{4}", DateTime.Now.ToString("HH:mm:ss"),
-                        PcbBarcode, TestFlow[5].Item, isAPOverLimit, TestFlow[5].Measured);
+                        PcbBarcode, TestFlow[5].Item, isAPWithinLimit, TestFlow[5].Measured);
                     sw.WriteLine(result);
                 }
             }
@@ -1815,7 +1815,7 @@ namespace MelveDex
                     }
                 }
                 AddListItem(TestFlow[6], bResult);
-                currReuult &= bResult;
+                currResult &= bResult;
 
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
                 {
@@ -1833,7 +1833,7 @@ namespace MelveDex
                 var t = stopwatch.Elapsed;
                 TestFlow[7].Elapsed = string.Format("{0:00}:{1:00}.{2:000}", t.Minutes, t.Seconds, t.Milliseconds);
                 AddListItem(TestFlow[7], bResult);
-                currReuult &= bResult;
+                currResult &= bResult;
 
                 using (StreamWriter sw = new StreamWriter(logfile, true, Encoding.UTF8))
                 {
@@ -1851,7 +1851,7 @@ namespace MelveDex
                 Thread.Sleep(500);
             }
 
-            return currReuult;
+            return currResult;
         }
 
         /// <summary>

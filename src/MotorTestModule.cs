@@ -25,11 +25,11 @@ namespace MelveDex
             if (!serialPort.IsOpen) return;
 
             // counter reset by Factory command
-            byte[] msg_15ms = { 0x01, 0x05, 0x00, 0x00, 0xFF, 0x00, 0x8C, 0x3A };
+            byte[] msg_reset_counter = { 0x01, 0x05, 0x00, 0x00, 0xFF, 0x00, 0x8C, 0x3A };
 
             // The 8-byte reply is read only to drain it from the input buffer so the next read
             // starts aligned.
-            Send(msg_15ms, 8);
+            Send(msg_reset_counter, 8);
             byte[] buff = new byte[8];
             Receive(buff, 8);
         }
