@@ -63,12 +63,12 @@ namespace MelveDex
                 return 0;
             byte[] arr = new byte[4]; // 4byte Array
 
-            // The low word (bytes 5-6) goes first and the high word (bytes 3-4) second, so after
-            // the reverse the value is high word then low word.
+            // The high word (bytes 5-6) goes first and the low word (bytes 3-4) second, so after
+            // the reverse the value is low word then high word.
             Array.Copy(buff, 5, arr, 0, 2);
             Array.Copy(buff, 3, arr, 2, 2);
             // On little-endian hosts the reversal turns the word-swapped big-endian bytes into
-            // native order, e.g. reply 00 01 00 02 gives 0x00010002 = 65538.
+            // native order, e.g. reply 00 01 00 02 gives 0x00020001 = 131073.
             if (BitConverter.IsLittleEndian) Array.Reverse(arr); // convert from BigEndian!!
 
             curPos = BitConverter.ToInt32(arr, 0);

@@ -11,7 +11,7 @@ namespace MelveDex
         public bool bUse { get; set; }
         public string Item { get; set; }
         /// <summary>
-        /// LimitL and LimitH are the inclusive-looking min and max bounds for the measured value.
+        /// LimitL and LimitH are the exclusive min and max bounds for the measured value.
         /// </summary>
         public int LimitL { get; set; } //min
         public int LimitH { get; set; } //max
