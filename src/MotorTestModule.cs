@@ -55,7 +55,7 @@ namespace MelveDex
 
             // Modbus RTU Factory Read Command
             byte[] msg_read_position = { 0x01, 0x04, 0x03, 0xEB, 0x00, 0x04, 0x81, 0xB9, };
-            serialPort.DiscardInBuffer();
+            DiscardInBuffer();
             Send(msg_read_position, 8);
 
             byte[] buff = new byte[13]; 
